@@ -289,8 +289,8 @@ namespace PosTerminal
             {
                 TotalsDebitAmt = _lib.LastTrxAmount,
                 TotalsDebitNum = (uint) _lib.SalesCount,
-                TotalsCreditNum = _lib.LastTrxTotalAmount,
-                TotalsCreditAmt = (uint) _lib.TotalTrxCount,
+                TotalsCreditNum = (uint) _lib.TotalTrxCount,
+                TotalsCreditAmt = _lib.LastTrxTotalAmount,
                 TotalsCancelledAmt = _lib.LastTrxAddAmount,
                 TotalsCancelledNum = (uint) _lib.RefundsCount
             };
