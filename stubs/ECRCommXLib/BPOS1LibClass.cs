@@ -187,8 +187,6 @@ namespace ECRCommXLib
                 {
                     TotalsDebitAmt = _batchDebitAmt;
                     TotalsDebitNum = _batchDebitNum;
-                    TotalsCreditAmt = 0;
-                    TotalsCreditNum = 0;
                     TotalsCancelledAmt = _batchCancelledAmt;
                     TotalsCancelledNum = _batchCancelledNum;
                     _batchDebitAmt = _batchDebitNum = _batchCancelledAmt = _batchCancelledNum = 0;
