@@ -90,10 +90,13 @@ namespace PosTerminal
                         return false;
                 }
                 // OpenPing runs only if Open succeeded. The result comes from IsInitialized, which
-                // only OpenPing sets, so a port that opens but fails the ping still returns false.
+                // only OpenPing sets, so a port that opens but fails the ping is closed again and
+                // returns false.
                 var opened = SendCommandThrottle(() => _basePos.Open(comPortNumber, _settingsManager.Settings.DeviceSettings.WaitOperationTimeoutSeconds));
                 if (opened)
                     SendCommandThrottle(() => _basePos.OpenPing());
+                if (opened && !IsInitialized)
+                    _basePos.Close();
                 return IsInitialized;
             }
             finally
@@ -246,8 +249,17 @@ namespace PosTerminal
             if (!IsInitialized)
                 return false;
             // While another operation holds the gate, the terminal is taken as alive and no ping
-            // is sent.
-            return IsBusy || SendCommandThrottle(() => _basePos.Ping());
+            // is sent. Otherwise the ping holds the gate, so no other command runs beside it.
+            if (!OperationResetEvent.WaitOne(0))
+                return true;
+            try
+            {
+                return SendCommandThrottle(() => _basePos.Ping());
+            }
+            finally
+            {
+                OperationResetEvent.Set();
+            }
         }
 
         public DeviceType DeviceType => _basePos.DeviceType;

@@ -44,8 +44,8 @@ namespace PosTerminal
         private volatile PosOperationStatus _currentState;
 
         /// <summary>
-        /// Static, so all instances share one response signal. Commands other than Confirm reset it
-        /// before sending.
+        /// Static, so all instances share one response signal. Every command resets it before
+        /// sending.
         /// </summary>
         private static readonly ManualResetEvent ResponseEvent = new ManualResetEvent(false);
         /// <summary>
@@ -211,6 +211,7 @@ namespace PosTerminal
             // Confirm fails or throws.
             try
             {
+                ResponseEvent.Reset();
                 _lib.PosConfirm();
                 uint authCode;
                 if (!WaitResponse(out authCode))
@@ -230,7 +231,7 @@ namespace PosTerminal
             uint authCode;
             // Success needs both a completion within the given seconds and a last status message
             // that contains the fixed text. The authorization code itself is not checked.
-            return WaitResponse(out authCode, timeout) && _statusMessage.Contains("СХВАЛЕНО");
+            return WaitResponse(out authCode, timeout) && _statusMessage != null && _statusMessage.Contains("СХВАЛЕНО");
         }
 
         public override bool Settlement()

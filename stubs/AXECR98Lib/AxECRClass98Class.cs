@@ -153,23 +153,20 @@ namespace AXECR98Lib
             }
         }
 
-        /// <summary>
-        /// Answers before it returns.
-        /// </summary>
         public void PosConfirm()
         {
-            uint code;
-            lock (_sync)
+            Answer(() =>
             {
-                code = _portOpen && _approvedUnconfirmed ? 0 : Failed;
-                if (code == 0)
+                lock (_sync)
                 {
+                    if (!_approvedUnconfirmed)
+                        return Failed;
                     _approvedUnconfirmed = false;
                     _salesAmount += LastTrxTotalAmount;
                     _salesCount++;
+                    return 0;
                 }
-            }
-            OnTrxComplete?.Invoke(code);
+            });
         }
 
         /// <summary>
