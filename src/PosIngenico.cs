@@ -23,9 +23,9 @@ namespace PosTerminal
         private BPOS1LibClass _lib;
 
         private const byte MerchantId = 1;
-        private const int LBaudRate = 115200;
+        private const int BaudRate = 115200;
         private const byte OkResult = 0;
-        private const int ReadTimeoutMilliseconds = 50;
+        private const int PollIntervalMilliseconds = 50;
 
         private static readonly object StatusLocker = new object();
         private Thread _stateThread;
@@ -77,7 +77,7 @@ namespace PosTerminal
             // Stored first, because every later WaitResultEx call without an explicit timeout uses
             // this value.
             _waitOperationTimeoutSeconds = waitOperationTimeoutSeconds;
-            _lib.CommOpen(comPortNumber, LBaudRate);
+            _lib.CommOpen(comPortNumber, BaudRate);
             return WaitResultEx() == OkResult;
         }
 
@@ -164,7 +164,7 @@ namespace PosTerminal
             // passed. Whatever LastResult holds afterwards is returned. On timeout it is still
             // 0x02, which callers treat as failure because it is not OkResult.
             while (_lib.LastResult == 0x02 && stopwatch.Elapsed < TimeSpan.FromSeconds(timeout.Value))
-                Thread.Sleep(TimeSpan.FromMilliseconds(ReadTimeoutMilliseconds));
+                Thread.Sleep(TimeSpan.FromMilliseconds(PollIntervalMilliseconds));
             stopwatch.Stop();
 
             return _lib.LastResult;
@@ -181,7 +181,7 @@ namespace PosTerminal
                 if (Enum.IsDefined(typeof (PosOperationStatus), posStatus))
                     status = (PosOperationStatus) posStatus;
                 CheckStateChanged(status);
-                Thread.Sleep(TimeSpan.FromMilliseconds(ReadTimeoutMilliseconds));
+                Thread.Sleep(TimeSpan.FromMilliseconds(PollIntervalMilliseconds));
             }
         }
 
