@@ -117,8 +117,7 @@ namespace PosTerminal
         {
             _lib.POSGetInfo();
             // Returns null when the info command does not end with OkResult.
-            var res = WaitResultEx() != OkResult ? null : _lib.TerminalInfo;
-            return res;
+            return WaitResultEx() != OkResult ? null : _lib.TerminalInfo;
         }
 
         public override void Abort()
@@ -151,7 +150,7 @@ namespace PosTerminal
 
         public override bool Settlement()
         {
-            _lib.Settlement(1);
+            _lib.Settlement(MerchantId);
             return WaitResultEx() == OkResult;
         }
 
