@@ -185,22 +185,21 @@ namespace PosTerminal
             PurchasePending.Reset();
             ResponseEvent.Reset();
 
-            var setPurchasePending = false;
+            var keepPurchasePending = false;
             try
             {
                 _lib.PosPurchase((double)(sum + commissionSum), 0.0);
                 uint authCode;
                 if (!WaitResponse(out authCode))
                     return false;
-                var purchaseResult = authCode == OkResult;
                 // Only an approved purchase leaves PurchasePending reset for Confirm. A timeout, a
                 // nonzero code or an exception signals it again in finally.
-                setPurchasePending = purchaseResult;
-                return purchaseResult;
+                keepPurchasePending = authCode == OkResult;
+                return keepPurchasePending;
             }
             finally
             {
-                if (!setPurchasePending)
+                if (!keepPurchasePending)
                     PurchasePending.Set();
             }
         }
