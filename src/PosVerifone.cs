@@ -90,8 +90,8 @@ namespace PosTerminal
                 try
                 {
                     _lib = new AxECRClass98Class();
-                    _lib.OnTrxComplete += LibOnOnTrxComplete;
-                    _lib.OnMsgReceived += LibOnOnMsgReceived;
+                    _lib.OnTrxComplete += LibOnTrxComplete;
+                    _lib.OnMsgReceived += LibOnMsgReceived;
                 }
                 catch (Exception ex)
                 {
@@ -296,25 +296,25 @@ namespace PosTerminal
             };
         }
 
-        private bool WaitResponse(out uint autCode, int? timeoutSec = null)
+        private bool WaitResponse(out uint authCode, int? timeoutSec = null)
         {
             timeoutSec = timeoutSec ?? _waitOperationTimeoutSeconds;
 
             // When the completion arrives in time, the stored code is passed out.
             if (ResponseEvent.WaitOne(TimeSpan.FromSeconds(timeoutSec.Value)))
             {
-                autCode = AuthCode;
+                authCode = AuthCode;
                 return true;
             }
             // On timeout the stored code is still passed out, or CustomFailedAuthCode when it is
             // 0. The event is left signaled until the next command resets it.
-            autCode = AuthCode == 0 ? CustomFailedAuthCode : AuthCode;
+            authCode = AuthCode == 0 ? CustomFailedAuthCode : AuthCode;
             ResponseEvent.Set();
             Logger.Info($"Timeout {timeoutSec} occured");
             return false;
         }
 
-        private void LibOnOnTrxComplete(uint authCode)
+        private void LibOnTrxComplete(uint authCode)
         {
             // The code is stored before signaling, so a woken WaitResponse reads this completion's
             // code.
@@ -322,7 +322,7 @@ namespace PosTerminal
             ResponseEvent.Set();
         }
 
-        private void LibOnOnMsgReceived(string statusMessage)
+        private void LibOnMsgReceived(string statusMessage)
         {
             // The text is turned back into bytes with the system default code page and then
             // decoded as windows-1251.
