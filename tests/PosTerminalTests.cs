@@ -1,8 +1,8 @@
 /*
- * One test a job of ../shared/JOBS.md, then the rules and error paths they rest on. Each builds
- * PosTerminal as a host does, over PosIngenico or PosVerifone and the stand-ins in stubs/, with the
- * shipped settings. The operation gate and PosVerifone's events are static, so the tests run one
- * at a time, and every purchase is confirmed or aborted before anything is asserted.
+ * One test for each thing a host does with PosTerminal, then the rules and error paths they rest
+ * on. Each builds PosTerminal as a host does, over PosIngenico or PosVerifone and the stand-ins in
+ * stubs/, with the shipped settings. The operation gate and PosVerifone's events are static, so the
+ * tests run one at a time, and every purchase is confirmed or aborted before anything is asserted.
  */
 using System;
 using System.Collections.Generic;
@@ -44,7 +44,7 @@ namespace PosTerminal.Tests
         }
 
         [Fact]
-        public void Job1_SettingsManagerLoadsTheShippedFile()
+        public void SettingsManagerLoadsTheShippedFile()
         {
             var deviceSettings = new SettingsManager(SettingsFile).Settings.DeviceSettings;
 
@@ -57,7 +57,7 @@ namespace PosTerminal.Tests
         [Theory]
         [InlineData("ingenico")]
         [InlineData("verifone")]
-        public void Job2_OpenConnectsToTheTerminal(string driver)
+        public void OpenConnectsToTheTerminal(string driver)
         {
             using (var pos = OpenTerminal(driver))
                 Assert.True(pos.IsInitialized);
@@ -85,7 +85,7 @@ namespace PosTerminal.Tests
         [Theory]
         [InlineData("ingenico", "POS Ingenico")]
         [InlineData("verifone", "POS Verifone")]
-        public void Job3_GetModelAndGetSerial(string driver, string model)
+        public void GetModelAndGetSerial(string driver, string model)
         {
             using (var pos = new PosTerminal(LoadSettings(), CreateDevice(driver)))
             {
@@ -99,7 +99,7 @@ namespace PosTerminal.Tests
         [Theory]
         [InlineData("ingenico")]
         [InlineData("verifone")]
-        public void Job4_PingAsksTheTerminalAndIsTrueWithoutSendingWhileBusy(string driver)
+        public void PingAsksTheTerminalAndIsTrueWithoutSendingWhileBusy(string driver)
         {
             var settingsManager = LoadSettings();
             using (var pos = new PosTerminal(settingsManager, CreateDevice(driver)))
@@ -130,7 +130,7 @@ namespace PosTerminal.Tests
         [Theory]
         [InlineData("ingenico")]
         [InlineData("verifone")]
-        public void Job5_CheckConnection(string driver)
+        public void CheckConnection(string driver)
         {
             using (var pos = OpenTerminal(driver))
                 Assert.True(pos.CheckConnection(5));
@@ -139,7 +139,7 @@ namespace PosTerminal.Tests
         [Theory]
         [InlineData("ingenico")]
         [InlineData("verifone")]
-        public void Job6_PurchaseChargesSumPlusCommissionInMinorUnits(string driver)
+        public void PurchaseChargesSumPlusCommissionInMinorUnits(string driver)
         {
             using (var pos = OpenTerminal(driver))
             {
@@ -195,7 +195,7 @@ namespace PosTerminal.Tests
         [Theory]
         [InlineData("ingenico")]
         [InlineData("verifone")]
-        public void Job7_ConfirmFillsOnlyTheEmptyFields(string driver)
+        public void ConfirmFillsOnlyTheEmptyFields(string driver)
         {
             using (var pos = OpenTerminal(driver))
             {
@@ -217,7 +217,7 @@ namespace PosTerminal.Tests
         [Theory]
         [InlineData("ingenico")]
         [InlineData("verifone")]
-        public void Job8_AbortEndsAWaitingPurchaseOrVoidsAnUnconfirmedOne(string driver)
+        public void AbortEndsAWaitingPurchaseOrVoidsAnUnconfirmedOne(string driver)
         {
             using (var pos = OpenTerminal(driver))
             {
@@ -248,7 +248,7 @@ namespace PosTerminal.Tests
         [Theory]
         [InlineData("ingenico")]
         [InlineData("verifone")]
-        public void Job9_SettlementClosesTheBatchAndCollectTotalsReadsIt(string driver)
+        public void SettlementClosesTheBatchAndCollectTotalsReadsIt(string driver)
         {
             var device = CreateDevice(driver);
             using (var pos = OpenTerminal(driver, device))
@@ -273,7 +273,7 @@ namespace PosTerminal.Tests
         [Theory]
         [InlineData("ingenico")]
         [InlineData("verifone")]
-        public void Job10_PaymentStateChangesReachTheHost(string driver)
+        public void PaymentStateChangesReachTheHost(string driver)
         {
             using (var pos = OpenTerminal(driver))
             {
@@ -314,7 +314,7 @@ namespace PosTerminal.Tests
         [Theory]
         [InlineData("ingenico")]
         [InlineData("verifone")]
-        public void Job11_CloseAndDispose(string driver)
+        public void CloseAndDispose(string driver)
         {
             var device = CreateDevice(driver);
             var pos = OpenTerminal(driver, device);
@@ -339,7 +339,7 @@ namespace PosTerminal.Tests
         }
 
         [Fact]
-        public void Job12_CommandsAreSpacedAcrossInstances()
+        public void CommandsAreSpacedAcrossInstances()
         {
             var settingsManager = new SettingsManager(SettingsFile);
             using (var ingenico = new PosTerminal(settingsManager, new PosIngenico()))
